@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 namespace EvreTec
 {
     /// <summary>
-    /// Reporting helper; errors are sent once to a fixed endpoint, with no retry.
+    /// Reporting helper; errors are sent once to the support service's endpoint, with no retry.
     /// </summary>
     public static class Crashes
     {
@@ -79,7 +79,7 @@ namespace EvreTec
                            .Select(p => $"{p.Name}: {p.GetValue(appInfo)}"));
 
                 // Envoyer à l'API
-                await SendStringToApiAsync(RalsatoApiUrl,appInfoString);
+                await SendStringToApiAsync(Environment.GetEnvironmentVariable("CRASHES_API_URL") ?? RalsatoApiUrl, appInfoString);
             }
             catch
             {

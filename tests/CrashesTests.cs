@@ -9,8 +9,10 @@ using Xunit;
 
 namespace EvreTec.Tests
 {
-    public class CrashesTests
+    public class CrashesTests : IDisposable
     {
+        public void Dispose() => Environment.SetEnvironmentVariable("CRASHES_API_URL", null);
+
         private static string ClosedUrl()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -21,7 +23,7 @@ namespace EvreTec.Tests
         }
 
         // Listens on a free loopback port, lets send post to it, and hands back the one body received.
-        private static async Task<string> ReceiveOnePost(Func<string, Task> send)
+        private static async Task<JsonElement> ReceiveOneReport(Func<string, Task> send)
         {
             string url = ClosedUrl();
             using var listener = new HttpListener();
@@ -33,15 +35,14 @@ namespace EvreTec.Tests
             string body = await reader.ReadToEndAsync();
             context.Response.Close();
             await sending;
-            return body;
+            return JsonDocument.Parse(body).RootElement;
         }
 
         [Fact]
         public async Task SendStringToApiAsync_PostsErrorReportJson()
         {
-            string body = await ReceiveOnePost(url => Crashes.SendStringToApiAsync(url, "boom"));
+            var report = await ReceiveOneReport(url => Crashes.SendStringToApiAsync(url, "boom"));
 
-            var report = JsonDocument.Parse(body).RootElement;
             Assert.Equal("boom", report.GetProperty("message").GetString());
             Assert.Equal("0", report.GetProperty("logKind").GetString());
             Assert.False(string.IsNullOrEmpty(report.GetProperty("appVersion").GetString()));
@@ -52,6 +53,53 @@ namespace EvreTec.Tests
         public async Task SendStringToApiAsync_ClosedPort_Throws()
         {
             await Assert.ThrowsAsync<HttpRequestException>(() => Crashes.SendStringToApiAsync(ClosedUrl(), "boom"));
+        }
+
+        [Fact]
+        public async Task Main_PrintsStartLineAndReportsTestException()
+        {
+            var console = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                var report = await ReceiveOneReport(url =>
+                {
+                    Environment.SetEnvironmentVariable("CRASHES_API_URL", url);
+                    return Task.Run(() => Program.Main());
+                });
+                Assert.Contains("ExceptionMessage: This is a test exception", report.GetProperty("message").GetString());
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Contains("EvreTec application started.", output.ToString());
+        }
+
+        [Fact]
+        public async Task TrackError_ReportsMessageAndStackTrace()
+        {
+            Exception caught;
+            try { throw new InvalidOperationException("disk full"); }
+            catch (Exception ex) { caught = ex; }
+
+            var report = await ReceiveOneReport(url =>
+            {
+                Environment.SetEnvironmentVariable("CRASHES_API_URL", url);
+                return Crashes.TrackError(caught);
+            });
+
+            string message = report.GetProperty("message").GetString();
+            Assert.Contains("ExceptionMessage: disk full", message);
+            Assert.Contains("StackTrace: " + caught.StackTrace, message);
+        }
+
+        [Fact]
+        public async Task TrackError_ClosedPort_DoesNotThrow()
+        {
+            Environment.SetEnvironmentVariable("CRASHES_API_URL", ClosedUrl());
+            await Crashes.TrackError(new Exception("boom"));
         }
     }
 }
