@@ -16,16 +16,17 @@ namespace EvreTec
     public static class Crashes
     {
         private const string RalsatoApiUrl = "https://support.example/Api/Apps/LogInfo";
+        private static Guid? appGuid;
 
         /// <summary>
-        /// Wraps data in an ErrorReport with a fresh random appGuid per call, so reports are not
-        /// grouped by installation.
+        /// Wraps data in an ErrorReport carrying the guid given to SetAppGuid, or a fresh random
+        /// appGuid per call while none has been set.
         /// </summary>
         public static async Task SendStringToApiAsync(string url, string data)
         {
             using var client = new HttpClient();
             var er = new ErrorReport();
-            er.appGuid = Guid.NewGuid();
+            er.appGuid = appGuid ?? Guid.NewGuid();
             // Falls back to "Inconnue" when there is no entry assembly or it has no version.
             er.appVersion = Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "Inconnue";
             er.message = data;
@@ -45,6 +46,7 @@ namespace EvreTec
 
         public static void SetAppGuid(string guid)
         {
+            appGuid = Guid.Parse(guid);
         }
 
         /// <summary>

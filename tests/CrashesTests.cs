@@ -50,6 +50,17 @@ namespace EvreTec.Tests
         }
 
         [Fact]
+        public async Task SetAppGuid_ReportsCarryThatGuid()
+        {
+            var guid = Guid.NewGuid();
+            Crashes.SetAppGuid(guid.ToString());
+
+            var report = await ReceiveOneReport(url => Crashes.SendStringToApiAsync(url, "boom"));
+
+            Assert.Equal(guid, report.GetProperty("appGuid").GetGuid());
+        }
+
+        [Fact]
         public async Task SendStringToApiAsync_ClosedPort_Throws()
         {
             await Assert.ThrowsAsync<HttpRequestException>(() => Crashes.SendStringToApiAsync(ClosedUrl(), "boom"));
