@@ -13,7 +13,7 @@ namespace EvreTec.Tests
     {
         public void Dispose() => Environment.SetEnvironmentVariable("CRASHES_API_URL", null);
 
-        private static string ClosedUrl()
+        private static string UnusedLoopbackUrl()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -22,10 +22,10 @@ namespace EvreTec.Tests
             return $"http://127.0.0.1:{port}/";
         }
 
-        // Listens on a free loopback port, lets send post to it, and hands back the one body received.
+        // Listens on a free loopback port, lets send post to it, and hands back the one body received, as JSON.
         private static async Task<JsonElement> ReceiveOneReport(Func<string, Task> send)
         {
-            string url = ClosedUrl();
+            string url = UnusedLoopbackUrl();
             using var listener = new HttpListener();
             listener.Prefixes.Add(url);
             listener.Start();
@@ -63,7 +63,7 @@ namespace EvreTec.Tests
         [Fact]
         public async Task SendStringToApiAsync_ClosedPort_Throws()
         {
-            await Assert.ThrowsAsync<HttpRequestException>(() => Crashes.SendStringToApiAsync(ClosedUrl(), "boom"));
+            await Assert.ThrowsAsync<HttpRequestException>(() => Crashes.SendStringToApiAsync(UnusedLoopbackUrl(), "boom"));
         }
 
         [Fact]
@@ -109,7 +109,7 @@ namespace EvreTec.Tests
         [Fact]
         public async Task TrackError_ClosedPort_DoesNotThrow()
         {
-            Environment.SetEnvironmentVariable("CRASHES_API_URL", ClosedUrl());
+            Environment.SetEnvironmentVariable("CRASHES_API_URL", UnusedLoopbackUrl());
             await Crashes.TrackError(new Exception("boom"));
         }
     }
