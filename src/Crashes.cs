@@ -1,10 +1,7 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Mail;
 using System.Text;
-using System.Text.Json;
 using System.Reflection;
 using System.Threading.Tasks;
 
