@@ -38,7 +38,7 @@ namespace EvreTec
             );
             // The response status is not checked; a failed post ends silently unless PostAsync
             // throws.
-            HttpResponseMessage resp = await client.PostAsync(url, content);
+            await client.PostAsync(url, content);
         }
 
         public static void SetAppGuid(string guid)
