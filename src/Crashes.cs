@@ -30,9 +30,9 @@ namespace EvreTec
             er.logKind = "0";
             // Serialized with Newtonsoft.Json, so the JSON keys keep the lowercase property names
             // of ErrorReport.
-            string st = Newtonsoft.Json.JsonConvert.SerializeObject(er);
+            string json = Newtonsoft.Json.JsonConvert.SerializeObject(er);
             var content = new StringContent(
-                st,
+                json,
                 Encoding.UTF8,
                 "application/json"
             );
